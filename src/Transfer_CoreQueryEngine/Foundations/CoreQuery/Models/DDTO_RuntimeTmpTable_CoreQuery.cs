@@ -1,0 +1,7 @@
+namespace Foundations.CoreQuery
+{
+    public class DDTO_RuntimeTmpTablePackage_CoreQuery
+    {
+        public string TableName { get; set; }
+    }
+}
