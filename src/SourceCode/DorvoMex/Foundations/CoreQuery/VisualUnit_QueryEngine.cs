@@ -1,5 +1,5 @@
-using HealthLevel.DataTransferObjects;
-using HealthLevel.Utilities;
+using ValtaTo.DataTransferObjects;
+using ValtaTo.Utilities;
 using Foundations.CommonPlatform.DataLayer;
 using System;
 using System.Collections.Generic;
@@ -7,8 +7,7 @@ using System.Data;
 using System.Diagnostics;
 using System.Linq;
 using System.Text.RegularExpressions;
-using static EntityFrameworkCore.RawSQLExtensions.Options.RawSQLExtensionsOptions;
-using static HealthLevel.Utilities.Helper;
+using static ValtaTo.Utilities.Helper;
 
 namespace Foundations.CoreQuery
 {
@@ -612,7 +611,7 @@ namespace Foundations.CoreQuery
                             string subQueryName = lstSubQueryFields
                                 .Where(item => string.Equals(item.QryInnerCTEFieldName, vudet, StringComparison.OrdinalIgnoreCase))
                                 .Select(item => item.QryInnerTmpName).FirstOrDefault();
-                            cteSelectColumns = cteSelectColumns + Helper.SuffixComma(cteSelectColumns) + subQueryName + "." + vudet;
+                            cteSelectColumns = cteSelectColumns + HelperDAL.SuffixComma(cteSelectColumns) + subQueryName + "." + vudet;
                         }
                         motherCTE += motherCTE == "" ? " with " : " , ";
                         motherCTE = motherCTE + string.Format(" {0} as ( select {1} from  {2} ) {3} {4}  ", "cte" + factgroup, cteSelectColumns, innerSubQueryJoins, "", "");
@@ -1026,7 +1025,7 @@ namespace Foundations.CoreQuery
                     .Select(a => new
                     {
                         a.vuDet.vudetaildef.MetaData.SqlFactGroupName,
-                        QryFieldName = HelperDAL.RightOf(a.vuDet.QryInnerCTEFieldName, "."),
+                        QryFieldName = RightOf(a.vuDet.QryInnerCTEFieldName, "."),
                         a.vuDet.vudetaildef.AxisType,
                         QryFieldKey = a.vuDet.vudetaildef.MetaData.FieldKey,
                         QryBinId = a.vuDet.vudetaildef.MetaDataBin != null ? a.vuDet.vudetaildef.MetaDataBin.Id : 0

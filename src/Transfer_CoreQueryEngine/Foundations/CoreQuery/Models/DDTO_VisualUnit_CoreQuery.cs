@@ -1,4 +1,4 @@
-using HealthLevel.Utilities;
+using ValtaTo.Utilities;
 using System;
 using System.Collections.Generic;
 
@@ -7,7 +7,7 @@ namespace Foundations.CoreQuery
     public class DDTO_VisualUnit_CoreQuery
     {
         public int Id { get; set; }
-        public HealthLevel.DataTransferObjects.DTO_User user { get; set; }
+        public ValtaTo.DataTransferObjects.DTO_User user { get; set; }
         public string Name { get; set; }
         public string CustomSQL { get; set; }
         public string CustomDTSQL { get; set; }
@@ -23,7 +23,7 @@ namespace Foundations.CoreQuery
         public List<DDTO_VisualUnitDetail_CoreQuery> ANDORlstOrganizeBy;
 
 
-        public DDTO_VisualUnit_CoreQuery(HealthLevel.DataTransferObjects.DDTO_VisualUnit invu, HealthLevel.DataTransferObjects.DTO_User userContext)
+        public DDTO_VisualUnit_CoreQuery(ValtaTo.DataTransferObjects.DDTO_VisualUnit invu, ValtaTo.DataTransferObjects.DTO_User userContext)
         {
             Id = invu.Id;
             Name = invu.Name;
@@ -34,31 +34,31 @@ namespace Foundations.CoreQuery
             user = userContext;
             
             NewQ_XAxisList = new List<DDTO_VisualUnitDetail_CoreQuery>();
-            foreach (HealthLevel.DataTransferObjects.DDTO_VisualUnitDetail vudetail in invu.XAxisList)
+            foreach (ValtaTo.DataTransferObjects.DDTO_VisualUnitDetail vudetail in invu.XAxisList)
             {
                 DDTO_VisualUnitDetail_CoreQuery ddvudetail = new DDTO_VisualUnitDetail_CoreQuery(vudetail);
                 NewQ_XAxisList.Add(ddvudetail);
             }
             NewQ_YAxisList = new List<DDTO_VisualUnitDetail_CoreQuery>();
-            foreach (HealthLevel.DataTransferObjects.DDTO_VisualUnitDetail vudetail in invu.YAxisList)
+            foreach (ValtaTo.DataTransferObjects.DDTO_VisualUnitDetail vudetail in invu.YAxisList)
             {
                 DDTO_VisualUnitDetail_CoreQuery ddvudetail = new DDTO_VisualUnitDetail_CoreQuery(vudetail);
                 NewQ_YAxisList.Add(ddvudetail);
             }
             NewQ_FilterableList = new List<DDTO_VisualUnitDetail_CoreQuery>();
-            foreach (HealthLevel.DataTransferObjects.DDTO_VisualUnitDetail vudetail in invu.FilterableList)
+            foreach (ValtaTo.DataTransferObjects.DDTO_VisualUnitDetail vudetail in invu.FilterableList)
             {
                 DDTO_VisualUnitDetail_CoreQuery ddvudetail = new DDTO_VisualUnitDetail_CoreQuery(vudetail);
                 NewQ_FilterableList.Add(ddvudetail);
             }
             NewQ_ANDORFilterableList = new List<DDTO_VisualUnitDetail_CoreQuery>();
-            foreach (HealthLevel.DataTransferObjects.DDTO_VisualUnitDetail vudetail in invu.__ANDORFilterableList)
+            foreach (ValtaTo.DataTransferObjects.DDTO_VisualUnitDetail vudetail in invu.__ANDORFilterableList)
             {
                 DDTO_VisualUnitDetail_CoreQuery ddvudetail = new DDTO_VisualUnitDetail_CoreQuery(vudetail);
                 NewQ_ANDORFilterableList.Add(ddvudetail);
             }
             NewQ_MeasureList = new List<DDTO_VisualUnitDetail_CoreQuery>();
-            foreach (HealthLevel.DataTransferObjects.DDTO_VisualUnitDetail vudetail in invu.MeasureList)
+            foreach (ValtaTo.DataTransferObjects.DDTO_VisualUnitDetail vudetail in invu.MeasureList)
             {
                 DDTO_VisualUnitDetail_CoreQuery ddvudetail = new DDTO_VisualUnitDetail_CoreQuery(vudetail);
                 NewQ_MeasureList.Add(ddvudetail);
