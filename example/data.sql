@@ -44,3 +44,9 @@ INSERT INTO DrillThruColumn VALUES
     (3, 1, 'Text', 'Note', 'Note', 'enc', 'Encounter', 'EncounterId', NULL, NULL, NULL, 1, '#eeeeee', 'openNote', '$Provider$', 3),
     (4, 1, 'Text', 'Provider', 'Name', 'prv', 'Provider', 'ProviderId', 'Encounter', 'enc', 'ProviderId', 0, NULL, NULL, NULL, 4),
     (5, 1, 'Text', 'Provider Department', 'Name', 'dep', 'Department', 'DepartmentId', 'Provider', 'prv', 'DepartmentId', 0, NULL, NULL, NULL, 5);
+
+INSERT INTO BusinessParameters (Id, Guid, Name, Available, DataType, BPValue, ValidUntil) VALUES
+    (1, '7d1c0a52-1111-4c6e-9d0a-000000000001', 'Charge threshold', 'Y', 'Date', '0:0:2', NULL),
+    (2, '7d1c0a52-1111-4c6e-9d0a-000000000002', 'Old charge threshold', 'Y', 'Date', '0:0:1', '2020-01-01'),
+    (3, '7d1c0a52-1111-4c6e-9d0a-000000000003', 'Base amount', 'Y', 'Numeric', '1000', NULL),
+    (4, '7d1c0a52-1111-4c6e-9d0a-000000000004', 'Turnaround', 'Y', 'Time', '1d:2h', NULL);

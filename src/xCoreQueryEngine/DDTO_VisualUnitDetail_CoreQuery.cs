@@ -688,6 +688,7 @@ namespace Foundations.CoreQuery
             string businessParamterValue = "0";
 
             string queryStr = @"SELECT
+                            [Id] AS [Id], [Guid] AS [Guid],
                             [Scope] AS [_Scope], 
                             [Name] AS [Name], 
                             [CreatedBy] AS [_CreatedBy], 
