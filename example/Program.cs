@@ -42,7 +42,7 @@ namespace Example
             return JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "radiology.json")));
         }
 
-        // usage: example <visual-unit.json> [--drill <setId> <measureId>] [--search <text>] [--column <id>=<value>]
+        // usage: example [<visual-unit.json>] [--drill <setId> <measureId>] [--search <text>] [--column <id>=<value>]
         //                [--sort <columns>] [--caller <type>] [--elastic] [--es <address>]
         public static int Main(string[] args)
         {
@@ -50,9 +50,11 @@ namespace Example
             Dictionary<string, string> options = new Dictionary<string, string>();
             List<SearchColumnValues> columnSearch = new List<SearchColumnValues>();
             int drillThruSetId = -1, measureId = 0;
-            for (int i = 1; i < args.Length; i++)
+            string visualUnitFile = null;
+            for (int i = 0; i < args.Length; i++)
             {
-                if (args[i] == "--drill") { drillThruSetId = int.Parse(args[++i]); measureId = int.Parse(args[++i]); }
+                if (!args[i].StartsWith("--")) visualUnitFile = args[i];
+                else if (args[i] == "--drill") { drillThruSetId = int.Parse(args[++i]); measureId = int.Parse(args[++i]); }
                 else if (args[i] == "--elastic") options["elastic"] = "yes";
                 else if (args[i] == "--column")
                 {
@@ -63,9 +65,14 @@ namespace Example
             }
             string address;
             if (options.TryGetValue("es", out address)) RunElasticsearch(address);
-            if (args.Length == 0) return 0;
+            if (visualUnitFile != null) RunVisualUnit(visualUnitFile, options, columnSearch, drillThruSetId, measureId, address);
+            if (address != null) Console.WriteLine("delete index: " + ElasticSearchDAL.DeleteElasticIndexAsync("radiology").Result);
+            return 0;
+        }
 
-            DDTO_VisualUnit visualUnit = LoadVisualUnit(args[0]);
+        private static void RunVisualUnit(string visualUnitFile, Dictionary<string, string> options, List<SearchColumnValues> columnSearch, int drillThruSetId, int measureId, string address)
+        {
+            DDTO_VisualUnit visualUnit = LoadVisualUnit(visualUnitFile);
             DTO_User user = new DTO_User { FullName = "Example User" };
             string search = options.ContainsKey("search") ? options["search"] : "";
             string sort = options.ContainsKey("sort") ? options["sort"] : "";
@@ -82,14 +89,12 @@ namespace Example
                 foreach (var row in rows.resultData) Console.WriteLine(string.Join("\t", row.Select(c => c.Key + "=" + c.Value)));
             }
             if (result.VisualUnitData != null) Print(result.VisualUnitData.Tables[0]);
-            return 0;
         }
 
         private static void RunElasticsearch(string address)
         {
             Environment.SetEnvironmentVariable("COREQUERY_ELASTIC_URL", address);
             ElasticSearchDAL.Initialize();
-            ElasticSearchDAL.DeleteElasticIndexAsync("radiology").Wait();
             Console.WriteLine("create index: " + ElasticSearchDAL.CreateElasticIndexAsync("radiology").Result);
             Console.WriteLine("bulk index: " + ElasticSearchDAL.BulkIndexDocumentsAsync("radiology", LoadReports(), d => d["Id"].ToString()).Result);
             DTO_ElasticSearchSQL read = ElasticSearchDAL.ExecuteElasticSQLQueryAsync("SELECT Id, Modality, ReportDate FROM \"radiology\" ORDER BY Id").Result;
