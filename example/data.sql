@@ -50,3 +50,11 @@ INSERT INTO BusinessParameters (Id, Guid, Name, Available, DataType, BPValue, Va
     (2, '7d1c0a52-1111-4c6e-9d0a-000000000002', 'Old charge threshold', 'Y', 'Date', '0:0:1', '2020-01-01'),
     (3, '7d1c0a52-1111-4c6e-9d0a-000000000003', 'Base amount', 'Y', 'Numeric', '1000', NULL),
     (4, '7d1c0a52-1111-4c6e-9d0a-000000000004', 'Turnaround', 'Y', 'Time', '1d:2h', NULL);
+
+INSERT INTO MetadataTable VALUES (7, 'radiology', 'rad', 'Id', 'Fact');
+INSERT INTO DrillThruSet VALUES (2, 60, 'elastic', 'radiology', 'Id', 'rad', 'ReportDate desc');
+INSERT INTO DrillThruColumn VALUES
+    (6, 2, 'Integer', 'Id', 'Id', 'rad', 'radiology', 'Id', NULL, NULL, NULL, 1, NULL, NULL, NULL, 1),
+    (7, 2, 'Date', 'Report Date', 'ReportDate', 'rad', 'radiology', 'Id', NULL, NULL, NULL, 1, NULL, NULL, NULL, 2),
+    (8, 2, 'Text', 'Modality', 'Modality', 'rad', 'radiology', 'Id', NULL, NULL, NULL, 1, NULL, NULL, NULL, 3),
+    (9, 2, 'Text', 'Report', 'Report', 'rad', 'radiology', 'Id', NULL, NULL, NULL, 1, NULL, NULL, NULL, 4);

@@ -105,6 +105,17 @@ namespace Tests
         }
 
         [Fact]
+        public void ReportSqlForElasticsearchRunsOnTheIndex()
+        {
+            var report = ElasticSearchDAL.ComputeElasticSQL(new ValtaTo.DataTransferObjects.DTO_User(), ExampleReports.Load("elastic-report"), 0, false, IsElasticMeasure: true);
+            Assert.Equal("Select Modality as  \"Modality\" ,  Count(Id) as  \"Count Reports\" ,  AVG(TurnaroundHours) as  \"AVG Turnaround Hours\" from \"radiology\" "
+                + "where ReportDate between '2026-01-01' and '2026-03-31' AND ( (1 = 1))  group by Modality", report.SqlString);
+            Assert.True(ElasticSearchDAL.BulkIndexDocumentsAsync("radiology", Example.Program.LoadReports(), d => d["Id"].ToString()).Result);
+            var rows = ElasticSearchDAL.ExecuteElasticSQLQueryAsync(report.SqlString).Result;
+            Assert.Equal(new[] { "CT|2|3", "MR|1|12", "XR|1|1" }, rows.resultData.Select(r => string.Join("|", r.Values)));
+        }
+
+        [Fact]
         public void EmptyNamesAndQueriesAreRefused()
         {
             Assert.False(ElasticSearchDAL.CreateElasticIndexAsync(" ").Result);
