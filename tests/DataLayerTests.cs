@@ -29,6 +29,7 @@ namespace Tests
             Assert.Null(MetaDataDAL.GetMetadataTableRelation("Payment", "Encounter"));
             Assert.Equal(new List<int> { 1 }, MetaDataDAL.GetDimension_KeySet(Helper.HLDataType.Text, "Diagnosis", "DiagnosisId", "Code", "=", "'%I10%'", ""));
             Assert.Equal(new List<int> { 2 }, MetaDataDAL.GetDimension_KeySet(Helper.HLDataType.Text, "Diagnosis", "DiagnosisId", "Code", "=", "'E11'", ""));
+            Assert.Equal(new List<int> { 3 }, MetaDataDAL.GetDimension_KeySet(Helper.HLDataType.Text, "Diagnosis", "DiagnosisId", "Code", "=", "'J45'", "[AliasName1].[[ColumnName1]] = '[val1]'"));
             var columns = MetaDataDAL.GetMetaDataDrillThruColumns(1);
             Assert.Equal(new[] { "Encounter", "Service Date", "Note", "Provider", "Provider Department" }, columns.Select(c => c.FieldName));
             Assert.True(columns[0].IsFactColNonNullable);

@@ -21,13 +21,13 @@ namespace Foundations.CommonPlatform.DataLayer
 
         /// <summary>
         /// The keys of the rows of a dimension table whose column matches the value (a sql literal);
-        /// a value with % is matched with like.
+        /// a value with % is matched with like, and a filter format, where given, is the condition with the value in [val1].
         /// </summary>
         public static List<int> GetDimension_KeySet(Helper.HLDataType dataType, string tableName, string tablePk, string columnName, string matchOperator, string filterValue, string filterFormat)
         {
             string condition = string.IsNullOrEmpty(filterFormat)
                 ? string.Format("[{0}] {1} {2}", columnName, filterValue.Contains("%") ? "like" : matchOperator, filterValue)
-                : filterFormat.Replace("[val1]", filterValue.Trim('\''));
+                : filterFormat.Replace("[AliasName1]", tableName).Replace("[ColumnName1]", columnName).Replace("[val1]", filterValue.Trim('\''));
             return Query<int>(string.Format("SELECT [{0}] FROM {1} WHERE {2}", tablePk, tableName, condition), new Dictionary<string, object>()).ToList();
         }
 
