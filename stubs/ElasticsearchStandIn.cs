@@ -2,13 +2,16 @@
 // keeps indices and their documents in memory and answers in Elasticsearch's JSON shapes (with the header
 // X-elastic-product: Elasticsearch that NEST checks): ping, index exists / create / delete, _bulk index and
 // delete actions, _sql (the SELECT runs on an in-memory SQLite table built from the index's documents) and
-// _sql/translate (a plain stand-in). Start it alone with: dotnet run --project stubs -- <port>
+// _sql/translate (a SELECT of columns with a WHERE of comparisons joined by AND, ORDER BY and LIMIT becomes
+// the query DSL: fields, term / range / bool must clauses, sort and size). Start it alone with:
+// dotnet run --project stubs -- <port>
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Data.Sqlite;
@@ -233,17 +236,55 @@ namespace Stubs
             }
         }
 
+        private static readonly Regex SelectPattern = new Regex(@"^\s*SELECT\s+(?<fields>.+?)\s+FROM\s+(""[^""]+""|\w+)(\s+WHERE\s+(?<where>.+?))?(\s+ORDER\s+BY\s+(?<order>.+?))?(\s+LIMIT\s+(?<limit>\d+))?\s*$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+        private static readonly Regex FieldPattern = new Regex(@"^\s*(""(?<name>[^""]+)""|(?<name>\w+))\s*$");
+        private static readonly Regex ComparisonPattern = new Regex(@"^\s*(""(?<name>[^""]+)""|(?<name>\w+))\s*(?<op>>=|<=|=|>|<)\s*('(?<text>[^']*)'|(?<number>-?\d+(\.\d+)?))\s*$");
+        private static readonly Regex SortPattern = new Regex(@"^\s*(""(?<name>[^""]+)""|(?<name>\w+))(\s+(?<order>ASC|DESC))?\s*$", RegexOptions.IgnoreCase);
+
+        private static Match Read(Regex pattern, string text)
+        {
+            Match match = pattern.Match(text);
+            if (!match.Success) throw new FormatException("cannot translate [" + text.Trim() + "]");
+            return match;
+        }
+
         private JToken Translate(JObject request, ref int status)
         {
+            string sql = (string)request["query"];
             try
             {
                 using (SqliteConnection connection = OpenIndicesAsTables())
                 {
-                    Execute(connection, "EXPLAIN " + (string)request["query"]);
+                    Execute(connection, "EXPLAIN " + sql);
                 }
-                return new JObject { ["size"] = 1000, ["query"] = new JObject { ["match_all"] = new JObject() }, ["_source"] = false };
+                Match select = Read(SelectPattern, sql);
+                JArray fields = new JArray(select.Groups["fields"].Value.Split(',').Select(f => new JObject { ["field"] = Read(FieldPattern, f).Groups["name"].Value }));
+                JArray must = new JArray();
+                if (select.Groups["where"].Success)
+                    foreach (string comparison in Regex.Split(select.Groups["where"].Value, @"\s+AND\s+", RegexOptions.IgnoreCase))
+                    {
+                        Match match = Read(ComparisonPattern, comparison);
+                        string op = match.Groups["op"].Value;
+                        JToken value = match.Groups["text"].Success ? new JValue(match.Groups["text"].Value)
+                            : match.Groups["number"].Value.Contains('.') ? new JValue(double.Parse(match.Groups["number"].Value, System.Globalization.CultureInfo.InvariantCulture))
+                            : new JValue(long.Parse(match.Groups["number"].Value));
+                        must.Add(op == "="
+                            ? new JObject { ["term"] = new JObject { [match.Groups["name"].Value] = new JObject { ["value"] = value } } }
+                            : new JObject { ["range"] = new JObject { [match.Groups["name"].Value] = new JObject { [op == ">" ? "gt" : op == ">=" ? "gte" : op == "<" ? "lt" : "lte"] = value } } });
+                    }
+                JObject answer = new JObject
+                {
+                    ["size"] = select.Groups["limit"].Success ? int.Parse(select.Groups["limit"].Value) : 1000,
+                    ["query"] = must.Count == 0 ? new JObject { ["match_all"] = new JObject() } : must.Count == 1 ? must[0] : new JObject { ["bool"] = new JObject { ["must"] = must } },
+                    ["_source"] = false,
+                    ["fields"] = fields
+                };
+                if (select.Groups["order"].Success)
+                    answer["sort"] = new JArray(select.Groups["order"].Value.Split(',').Select(o => Read(SortPattern, o)).Select(o => new JObject
+                        { [o.Groups["name"].Value] = new JObject { ["order"] = o.Groups["order"].Success ? o.Groups["order"].Value.ToLowerInvariant() : "asc" } }));
+                return answer;
             }
-            catch (SqliteException ex)
+            catch (Exception ex) when (ex is SqliteException || ex is FormatException)
             {
                 return Error(400, "verification_exception", ex.Message, ref status);
             }

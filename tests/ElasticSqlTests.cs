@@ -40,5 +40,13 @@ namespace Tests
             string few = DrillThruWhere(9, "small nodule in the right upper lobe with stable appearance");
             Assert.Contains("MATCH(Report, ''small nodule right upper lobe with stable appearance'', ''operator=or;minimum_should_match=5'')", few);
         }
+
+        [Fact]
+        public void MaxMeasureIsNotAveraged()
+        {
+            DDTO_VisualUnit report = ExampleReports.Load("elastic-report");
+            report.MeasureList[1].MetaDataAggregate.AggregateFunction = "MAX";
+            Assert.DoesNotContain("AVG(", ElasticSearchDAL.ComputeElasticSQL(new DTO_User(), report, 0, false, IsElasticMeasure: true).SqlString);
+        }
     }
 }

@@ -95,7 +95,10 @@ namespace Tests
             var paged = ElasticSearchDAL.ExecuteElasticSQLQueryWithPaginationAsync("SELECT en FROM \"sql\"", 2).Result;
             Assert.Equal(1, paged.statusCode);
             Assert.Equal(2, paged.Rows.Count);
-            Assert.Contains("\"query\"", ElasticSearchDAL.TranslateSQLToElasticDSLAsync("SELECT en FROM \"sql\"").Result);
+            Assert.Equal("{\"size\":2,\"query\":{\"bool\":{\"must\":[{\"range\":{\"version\":{\"gt\":5}}},{\"term\":{\"Id\":{\"value\":3}}}]}},\"_source\":false,"
+                + "\"fields\":[{\"field\":\"en\"}],\"sort\":[{\"en\":{\"order\":\"desc\"}}]}",
+                ElasticSearchDAL.TranslateSQLToElasticDSLAsync("SELECT en FROM \"sql\" WHERE version > 5 AND Id = 3 ORDER BY en DESC LIMIT 2").Result);
+            Assert.Contains("\"query\":{\"match_all\":{}}", ElasticSearchDAL.TranslateSQLToElasticDSLAsync("SELECT en FROM \"sql\"").Result);
 
             var bad = ElasticSearchDAL.ExecuteElasticSQLQueryAsync("SELECT nothing FROM \"no-such-index\"").Result;
             Assert.Equal(-1, bad.statusCode);

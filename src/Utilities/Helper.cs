@@ -30,7 +30,10 @@ namespace ValtaTo.Utilities
         public enum HLAggregateFunction
         {
             AVG,
-            Count
+            Count,
+            Sum,
+            Min,
+            Max
         }
 
         public enum ReplaceType
