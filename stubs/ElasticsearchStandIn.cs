@@ -237,9 +237,10 @@ namespace Stubs
         }
 
         private static readonly Regex SelectPattern = new Regex(@"^\s*SELECT\s+(?<fields>.+?)\s+FROM\s+(""[^""]+""|\w+)(\s+WHERE\s+(?<where>.+?))?(\s+ORDER\s+BY\s+(?<order>.+?))?(\s+LIMIT\s+(?<limit>\d+))?\s*$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
-        private static readonly Regex FieldPattern = new Regex(@"^\s*(""(?<name>[^""]+)""|(?<name>\w+))\s*$");
-        private static readonly Regex ComparisonPattern = new Regex(@"^\s*(""(?<name>[^""]+)""|(?<name>\w+))\s*(?<op>>=|<=|=|>|<)\s*('(?<text>[^']*)'|(?<number>-?\d+(\.\d+)?))\s*$");
-        private static readonly Regex SortPattern = new Regex(@"^\s*(""(?<name>[^""]+)""|(?<name>\w+))(\s+(?<order>ASC|DESC))?\s*$", RegexOptions.IgnoreCase);
+        private const string NamePattern = @"^\s*(""(?<name>[^""]+)""|(?<name>\w+))";
+        private static readonly Regex FieldPattern = new Regex(NamePattern + @"\s*$");
+        private static readonly Regex ComparisonPattern = new Regex(NamePattern + @"\s*(?<op>>=|<=|=|>|<)\s*('(?<text>[^']*)'|(?<number>-?\d+(\.\d+)?))\s*$");
+        private static readonly Regex SortPattern = new Regex(NamePattern + @"(\s+(?<order>ASC|DESC))?\s*$", RegexOptions.IgnoreCase);
 
         private static Match Read(Regex pattern, string text)
         {
@@ -265,9 +266,7 @@ namespace Stubs
                     {
                         Match match = Read(ComparisonPattern, comparison);
                         string op = match.Groups["op"].Value;
-                        JToken value = match.Groups["text"].Success ? new JValue(match.Groups["text"].Value)
-                            : match.Groups["number"].Value.Contains('.') ? new JValue(double.Parse(match.Groups["number"].Value, System.Globalization.CultureInfo.InvariantCulture))
-                            : new JValue(long.Parse(match.Groups["number"].Value));
+                        JToken value = match.Groups["text"].Success ? new JValue(match.Groups["text"].Value) : JToken.Parse(match.Groups["number"].Value);
                         must.Add(op == "="
                             ? new JObject { ["term"] = new JObject { [match.Groups["name"].Value] = new JObject { ["value"] = value } } }
                             : new JObject { ["range"] = new JObject { [match.Groups["name"].Value] = new JObject { [op == ">" ? "gt" : op == ">=" ? "gte" : op == "<" ? "lt" : "lte"] = value } } });
