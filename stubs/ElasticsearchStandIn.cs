@@ -3,7 +3,9 @@
 // X-elastic-product: Elasticsearch that NEST checks): ping, index exists / create / delete, _bulk index and
 // delete actions, _sql (the SELECT runs on an in-memory SQLite table built from the index's documents) and
 // _sql/translate (a SELECT of columns with a WHERE of comparisons joined by AND, ORDER BY and LIMIT becomes
-// the query DSL: fields, term / range / bool must clauses, sort and size). Start it alone with:
+// the query DSL: fields, term / range / bool must clauses, sort and size). An Authorization header that holds
+// no user and password is refused with 401, as a secured node does; any user and password are let in. Start
+// it alone with:
 // dotnet run --project stubs -- <port>
 using System;
 using System.Collections.Generic;
@@ -71,12 +73,15 @@ namespace Stubs
             string body = new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd();
             int status = 200;
             JToken answer;
+            string authorization = context.Request.Headers["Authorization"];
             lock (indices)
             {
-                if (path[0] == "" || (path[0] == "_sql" && path.Length == 1 && method != "POST"))
+                if (authorization != null && !HasCredentials(authorization))
+                    answer = Error(401, "security_exception", "unable to authenticate with provided credentials", ref status);
+                else if (path[0] == "")
                     answer = new JObject { ["name"] = "stand-in", ["cluster_name"] = "stand-in", ["version"] = new JObject { ["number"] = "7.17.5", ["build_flavor"] = "default" }, ["tagline"] = "You Know, for Search" };
                 else if (path[0] == "_sql" && path.Length == 1)
-                    answer = Sql(JObject.Parse(body), ref status);
+                    answer = body == "" ? Error(400, "parse_exception", "request body or source parameter is required", ref status) : Sql(JObject.Parse(body), ref status);
                 else if (path[0] == "_sql" && path[1] == "translate")
                     answer = Translate(JObject.Parse(body), ref status);
                 else if (path[path.Length - 1] == "_bulk")
@@ -99,6 +104,15 @@ namespace Stubs
             byte[] bytes = Encoding.UTF8.GetBytes(answer.ToString(Formatting.None));
             if (method != "HEAD") context.Response.OutputStream.Write(bytes, 0, bytes.Length);
             context.Response.Close();
+        }
+
+        // As with security on: a request may come without an Authorization header, but one that it carries
+        // must hold a user and a password.
+        private static bool HasCredentials(string authorization)
+        {
+            Match basic = Regex.Match(authorization, @"^Basic (?<credentials>\S+)$");
+            try { return basic.Success && Encoding.UTF8.GetString(Convert.FromBase64String(basic.Groups["credentials"].Value)).Contains(":"); }
+            catch (FormatException) { return false; }
         }
 
         private static JObject Error(int status, string type, string reason, ref int statusCode)

@@ -44,6 +44,7 @@ namespace Tests
         public void SortColumnsAndPagingOrderAndCutTheRows()
         {
             Assert.Equal(new List<string> { "10", "7", "6", "5", "4", "3", "2", "1" }, Encounters(Run(Load("drill-through"), 1, 1, "", null, "enc.[ServiceDate] desc")));
+            Assert.Equal(new List<string> { "1", "2", "3", "4", "5", "6", "7", "10" }, Encounters(Run(Load("drill-through"), 1, 1, "", null, "Service Date desc")));
             var page = Run(Load("drill-through-page-2"), 1, 1);
             Assert.Equal(new List<string> { "4", "5", "6" }, Encounters(page));
             Assert.Equal(8L, page.VisualUnitData.Tables[0].Rows[0]["TotalRows"]);

@@ -24,7 +24,7 @@ namespace Tests
             free.Stop();
             StandIn = new ElasticsearchStandIn(port);
             StandIn.Start();
-            Environment.SetEnvironmentVariable("COREQUERY_ELASTIC_URL", "http://127.0.0.1:" + port);
+            Environment.SetEnvironmentVariable("COREQUERY_ELASTIC_URL", "http://elastic:changeme@127.0.0.1:" + port);
             ElasticSearchDAL.Initialize();
         }
 
@@ -41,7 +41,7 @@ namespace Tests
         [Fact]
         public void InitializeConnectsAndKeepsTheNodeAliveInTheBackground()
         {
-            Assert.NotNull(ElasticSearchDAL.GetElasticConnector());
+            Assert.True(ElasticSearchDAL.GetElasticConnector().Ping().IsValid);
             Thread keepAlive = (Thread)typeof(ElasticSearchDAL).GetField("KeepAliveThread", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
             SpinWait.SpinUntil(() => keepAlive.IsBackground, 5000);
             Assert.True(keepAlive.IsAlive && keepAlive.IsBackground);

@@ -57,12 +57,13 @@ namespace Foundations.CoreQuery
             }
 
             JObject jsonObj = new JObject();
-            JProperty header = new JProperty("Authorization", "Basic");
+            string credentials = Uri.UnescapeDataString(new Uri(ElasticSearchHost).UserInfo);
+            JProperty header = new JProperty("Authorization", "Basic " + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(credentials)));
             jsonObj.Add(header);
 
-            var node = new Uri(ElasticSearchHost + "/_sql?format=json");               
+            var node = new Uri(ElasticSearchHost);               
             var settings = new ConnectionSettings(node);
-            settings.GlobalHeaders(new NameValueCollection { { header.Name, (string)header.Value } });
+            if (credentials != "") settings.GlobalHeaders(new NameValueCollection { { header.Name, (string)header.Value } });
             client = new ElasticClient(settings);
 
             ElasticSearchDAL.KeepAliveThread = new Thread(new Foundations.CoreQuery.KeepAliveThread().Execute);

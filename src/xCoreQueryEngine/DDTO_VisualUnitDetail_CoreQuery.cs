@@ -153,7 +153,7 @@ namespace Foundations.CoreQuery
                 vudetaildef.MetaData.SqlFactTableName_PK = vudetaildef.MetaData.SqlTableName1_PK;
                 vudetaildef.MetaData.SqlFactTableAliasName = vudetaildef.MetaData.SqlAliasName1;
             }
-            if (!String.IsNullOrEmpty(vudetaildef.MetaDataAggregate.AggregationType)) QryInnerTmpName = vudetaildef.MetaDataAggregate.AggregationType + "_tmp_" + vudetaildef.MetaData.SqlFactGroupName;
+            if (!String.IsNullOrEmpty(vudetaildef.MetaDataAggregate?.AggregationType)) QryInnerTmpName = vudetaildef.MetaDataAggregate.AggregationType + "_tmp_" + vudetaildef.MetaData.SqlFactGroupName;
             else QryInnerTmpName = "inner__tmp_" + vudetaildef.MetaData.SqlFactGroupName;
             QryInnerCTEJoinType = vudetaildef.MetaData.IsFactColNonNullable ? "inner" : "left";
 
@@ -291,7 +291,7 @@ namespace Foundations.CoreQuery
                 filterValue = filterValue.Replace("- personalized via user setting -", personalizedFilter);
                 filterValue = filterValue.Replace("-k36a963-", personalizedFilter);
             }
-            if (filterValue.Contains("'") && vudetaildef.MetaData.DataType != HLDataType.TableName)
+            if (filterValue.Contains("'"))
             {
                 filterValue = filterValue.Replace("'", "''");
             }
@@ -320,7 +320,7 @@ namespace Foundations.CoreQuery
             }
             bool isStringDataType;
             if (dataType == HLDataType.Text || dataType == HLDataType.UserDefined || dataType == HLDataType.Meta || dataType == HLDataType.TableName
-                || vudetaildef.MetaDataBin.SqlDataType == SqlDataType.Varchar)
+                || vudetaildef.MetaDataBin?.SqlDataType == SqlDataType.Varchar)
             {
                 isStringDataType = true;
             }
@@ -413,7 +413,7 @@ namespace Foundations.CoreQuery
                     }
                     else
                     {
-                        filterValue = filterValue.Replace("__", ",");
+                        filterValue = string.Join(",", filterValue.Split(new string[] { "__" }, StringSplitOptions.None).Select(NumberOrQuoted));
                     }
                     if (!includeAll)
                     {
@@ -525,14 +525,14 @@ namespace Foundations.CoreQuery
                         DateTime nowValue = DateTime.UtcNow;
                         var timeZoneInfo = TimeZoneInfo.FindSystemTimeZoneById(vu_def_forcontext.user.TimeZone + " Standard Time");
                         var localValue = TimeZoneInfo.ConvertTimeFromUtc(nowValue, timeZoneInfo);
-                        sqlFilterStatement = sqlFilterStatement.Replace("now", localValue.ToString("yyyy-MM-dd HH:mm:ss"));
+                        sqlFilterStatement = Regex.Replace(sqlFilterStatement, @"\bnow\b", localValue.ToString("yyyy-MM-dd HH:mm:ss"));
                     }
                     else
                     {
                         TimeZoneInfo localZone = TimeZoneInfo.Local;
                         var timeNow = DateTime.UtcNow;
                         var timenow = Helper.ConvertToTimezone(timeNow, "UTC", localZone.StandardName);
-                        sqlFilterStatement = sqlFilterStatement.Replace("now", timenow.ToString("yyyy-MM-dd HH:mm:ss"));
+                        sqlFilterStatement = Regex.Replace(sqlFilterStatement, @"\bnow\b", timenow.ToString("yyyy-MM-dd HH:mm:ss"));
                     }
                 }
                 string temp_res = sqlFilterStatement;
@@ -584,6 +584,10 @@ namespace Foundations.CoreQuery
                         filterValue = decVal.ToString(System.Globalization.CultureInfo.InvariantCulture);
                     }
                 }
+                if (!isStringDataType)
+                {
+                    filterValue = NumberOrQuoted(filterValue);
+                }
                
                 string fClause = "{0}[{1}] {2} {3}";
                 sqlFilterStatement = string.Format(fClause, (aliasName != "" ? aliasName + "." : ""), vudetaildef.MetaData.SqlColumnName1, matchOperator, filterValue);
@@ -625,7 +629,7 @@ namespace Foundations.CoreQuery
                         newfilter = sqlFilterStatement;
                     }
                     else
-                        newfilter = "(" + aliasName + "." + vudetaildef.MetaData.SqlFactTableJoinKey + " is " + (exclude ? " NOT " : "") + " null ";
+                        newfilter = "(" + aliasName + "." + vudetaildef.MetaData.SqlFactTableJoinKey + " is " + (exclude ? " NOT " : "") + " null )";
                 }
             }
 
@@ -647,7 +651,7 @@ namespace Foundations.CoreQuery
                         if (!filterValue.ToLower().Contains("(unknown)"))
                         {
                             var columnValues = MetaDataDAL.GetDimension_KeySet(vudetaildef.MetaData.DataType, vudetaildef.MetaData.SqlTableName1, vudetaildef.MetaData.SqlTableName1_PK, vudetaildef.MetaData.SqlColumnName1, matchOperator, filterValue, filter_format);
-                            var strIds = string.Join(",", columnValues.Select(x => x.ToString()).ToArray());
+                            var strIds = columnValues.Count == 0 ? "select null where 1=0" : string.Join(",", columnValues.Select(x => x.ToString()).ToArray());
                             newfilter = "(" + aliasName + "." + vudetaildef.MetaData.SqlFactTableJoinKey + (exclude ? " NOT " : "") + " in (" + strIds + ") )";
                         }
                         else
@@ -665,6 +669,13 @@ namespace Foundations.CoreQuery
         }
         #endregion
 
+        // a value of a column that is not text: a number as it is, anything else as a quoted sql literal (its quotes are already doubled)
+        private static string NumberOrQuoted(string value)
+        {
+            decimal number;
+            return decimal.TryParse(value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out number) ? value : "'" + value + "'";
+        }
+
         private static List<string> BuildIncludeExclude(string input)
         {
             var lst = new List<string>();
@@ -672,7 +683,7 @@ namespace Foundations.CoreQuery
             Regex r = new Regex("\\[(.*?)\\]");
             MatchCollection m = r.Matches(input);
 
-            if (m.Count > 0)
+            if (m.Count > 1)
             {
                 string strFilter = m[0].Value + " " + m[1].Value;
                 lst.Add(m[0].Value.Trim());
@@ -737,6 +748,7 @@ namespace Foundations.CoreQuery
                     }
                     break;
                 default:
+                    businessParamterValue = businessParameter.BPValue;
                     break;
 
             }
@@ -749,7 +761,7 @@ namespace Foundations.CoreQuery
             var loopname = "loop" + loopcount.ToString();
             string str = "";
             List<int> keyValueInt = MetaDataDAL.GetDimension_KeySet(vudetaildef.MetaData.DataType, vudetaildef.MetaData.SqlTableName1, vudetaildef.MetaData.SqlTableName1_PK, vudetaildef.MetaData.SqlColumnName1, matchOperator, keyvalue, filterCondition);
-            var strIds = string.Join(",", keyValueInt.ToArray().Select(x => x.ToString()).ToArray());
+            var strIds = keyValueInt.Count == 0 ? "select null where 1=0" : string.Join(",", keyValueInt.ToArray().Select(x => x.ToString()).ToArray());
             if (loopcount < numberofitems)
             {
                 str = " select distinct " + loopname + "." + aggregationkeyname

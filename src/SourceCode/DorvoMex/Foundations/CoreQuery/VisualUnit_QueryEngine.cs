@@ -38,7 +38,7 @@ namespace Foundations.CoreQuery
                                     inner join MetadataTable mt on LTRIM(RTRIM(mt.Id)) = LTRIM(RTRIM(mtr.fk_RelatedTableName))
                                     left join MetadataTable mtt on LTRIM(RTRIM(mtt.Id)) = LTRIM(RTRIM(mtr.fk_TableName))
                                     where mtt.TableName in (select LTRIM(RTRIM(mt_t_inr.TableName)) as TableName from MetadataTableRelation MTR_inr Left Join MetadataTable mt_r_inr on MTR_inr.fk_RelatedTableName=mt_r_inr.Id 
-                                     Left join MetadataTable mt_t_inr on MTR_inr.fk_TableName=mt_t_inr.Id " + (string.IsNullOrEmpty(tablenames) ? string.Empty : " where  LTRIM(RTRIM(mt_r_inr.TableName)) in  (" + tablenames+ " ) group by mt_t_inr.TableName having count(*) > 1) and mtt.TableType = 'Map'");
+                                     Left join MetadataTable mt_t_inr on MTR_inr.fk_TableName=mt_t_inr.Id " + (string.IsNullOrEmpty(tablenames) ? ")" : " where  LTRIM(RTRIM(mt_r_inr.TableName)) in  (" + tablenames+ " ) group by mt_t_inr.TableName having count(*) > 1) and mtt.TableType = 'Map'");
             //MDS-12601 Fetching all table relations from database
             List<DDTO_MetadataTableRelation_CoreQuery> lstVUDetail = new List<DDTO_MetadataTableRelation_CoreQuery>();
             DataSet ds = Query(query);
@@ -65,7 +65,7 @@ namespace Foundations.CoreQuery
                                     inner join MetadataTable mt on LTRIM(RTRIM(mt.Id)) = LTRIM(RTRIM(mtr.fk_RelatedTableName))
                                     left join MetadataTable mtt on LTRIM(RTRIM(mtt.Id)) = LTRIM(RTRIM(mtr.fk_TableName))
                                     where mtt.TableName in (select LTRIM(RTRIM(mt_t_inr.TableName)) as TableName from MetadataTableRelation MTR_inr Left Join MetadataTable mt_r_inr on MTR_inr.fk_RelatedTableName=mt_r_inr.Id 
-                                     Left join MetadataTable mt_t_inr on MTR_inr.fk_TableName=mt_t_inr.Id " + (string.IsNullOrEmpty(tablenames) ? string.Empty : " where  LTRIM(RTRIM(mt_r_inr.TableName)) in  (" + tablenames + " ) group by mt_t_inr.TableName having count(*) > 1)");
+                                     Left join MetadataTable mt_t_inr on MTR_inr.fk_TableName=mt_t_inr.Id " + (string.IsNullOrEmpty(tablenames) ? ")" : " where  LTRIM(RTRIM(mt_r_inr.TableName)) in  (" + tablenames + " ) group by mt_t_inr.TableName having count(*) > 1)");
            List<DDTO_MetadataTableRelation_CoreQuery> lstVUDetail = new List<DDTO_MetadataTableRelation_CoreQuery>();
            DataSet ds = Query(query);
             foreach (DataRow dr in Helper.GetDataSetRows(ds))
@@ -235,7 +235,7 @@ namespace Foundations.CoreQuery
                     {
                         return ddtoResult;
                     }
-                    ddtoResult.SortColumns = disableSort ? "" : ((!string.IsNullOrEmpty(sortColumns) && drillThruSetId != -1) ? sortColumns : drillthruset.SortColumns);
+                    ddtoResult.SortColumns = disableSort ? "" : ((!string.IsNullOrEmpty(sortColumns) && drillThruSetId != -1 && sortColumns.Split(',').All(c => Regex.IsMatch(c, @"^\s*((\w+|\[[^\[\]]+\])\.)*(\w+|\[[^\[\]]+\])(\s+(asc|desc))?\s*$", RegexOptions.IgnoreCase))) ? sortColumns : drillthruset.SortColumns);
                     factgroupname = drillthruset.FactGroupName;
                     //MDS-9471 OTF Drillthru from Reports dialog box needs to be fixed for Journals
                     fromtablesql = drillthruset.FromTableQuery;
@@ -636,9 +636,8 @@ namespace Foundations.CoreQuery
                         Regex businessParameterIdRegEx = new Regex(@"<bp>[0-9]+</bp>", RegexOptions.None);
                         if (businessParameterIdRegEx.IsMatch(a))
                         {
-                            string bplvalue = GetBusinessParameterValue(businessParameterIdRegEx.Match(a));
-                            a = businessParameterIdRegEx.Replace(a, bplvalue);
-                            b = businessParameterIdRegEx.Replace(b, bplvalue);
+                            a = businessParameterIdRegEx.Replace(a, new MatchEvaluator(GetBusinessParameterValue));
+                            b = businessParameterIdRegEx.Replace(b, new MatchEvaluator(GetBusinessParameterValue));
                         }
                         item.QryInnerCTEFieldName = b;
                     }
@@ -985,7 +984,7 @@ namespace Foundations.CoreQuery
                         .Select(vuDet => new
                         {
                             mdtype = vuDet.vudetaildef.MetaData.DataType,
-                            mdaggrtype = vuDet.vudetaildef.MetaDataAggregate.DataType,
+                            mdaggrtype = vuDet.vudetaildef.MetaDataAggregate?.DataType,
                             vuDet.QryInnerCTEFieldName,
                             vuDet.QryDisplayText,
                             vuDet.vudetaildef.AxisType,
@@ -1093,8 +1092,8 @@ namespace Foundations.CoreQuery
                             .Select(vuDet => new
                             {
                                 vuDet.vudetaildef.MetaData.FieldKey,
-                                mdType = vuDet.vudetaildef.MetaDataAggregate.DataType,
-                                mdaggrType = vuDet.vudetaildef.MetaDataAggregate.DataType,
+                                mdType = vuDet.vudetaildef.MetaDataAggregate?.DataType ?? vuDet.vudetaildef.MetaData.DataType,
+                                mdaggrType = vuDet.vudetaildef.MetaDataAggregate?.DataType,
                                 QryBinId = vuDet.vudetaildef.MetaDataBin != null ? vuDet.vudetaildef.MetaDataBin.Id : 0,
                                 vuDet.vudetaildef.MetaData.SqlFactTableName,
                                 vuDet.QryInnerCTEFieldName,
@@ -1290,7 +1289,7 @@ namespace Foundations.CoreQuery
                             drillThruJoinString,
                             "",
                             sqlFilter,
-                            " order by " + (string.IsNullOrEmpty(rankOrderBy) ? sortcolumn : rankOrderBy),
+                            string.IsNullOrEmpty(rankOrderBy) && string.IsNullOrEmpty(sortcolumn) ? "" : " order by " + (string.IsNullOrEmpty(rankOrderBy) ? sortcolumn : rankOrderBy),
                             pagination,
                             maxdopOption);
                     }
