@@ -56,10 +56,8 @@ namespace Foundations.CoreQuery
                 return;
             }
 
-            JObject jsonObj = new JObject();
             string credentials = Uri.UnescapeDataString(new Uri(ElasticSearchHost).UserInfo);
             JProperty header = new JProperty("Authorization", "Basic " + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(credentials)));
-            jsonObj.Add(header);
 
             var node = new Uri(ElasticSearchHost);               
             var settings = new ConnectionSettings(node);

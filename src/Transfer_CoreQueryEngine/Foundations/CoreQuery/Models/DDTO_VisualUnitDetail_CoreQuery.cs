@@ -163,8 +163,6 @@ namespace Foundations.CoreQuery
             // replace personalized filter based on user settings
             if (QryInnerCTEColName.Contains("[asPerUserSetting]"))
             {
-                string bpName = string.Empty;
-                string filterValue = string.Empty;
                 if (this.vudetaildef.MetaDataUserAttribute == null || this.vudetaildef.MetaDataUserAttribute.Count == 0)
                 {
                     throw new InvalidOperationException("Your user account needs a mapping for '" + this.vudetaildef.MetaData.FieldName + "' that is missing, please contact your administrator or informatics support team.");
@@ -207,8 +205,6 @@ namespace Foundations.CoreQuery
                 QrySqlFilter += (!String.IsNullOrEmpty(vudetaildef.MetaData.SqlFilter) ? " AND " + vudetaildef.MetaData.SqlFilter : "");
                 if (QrySqlFilter.Contains("[asPerUserSetting]") && this.vudetaildef.MetaDataUserAttribute != null)
                 {
-                    string bpName = string.Empty;
-                    string filterValue = string.Empty;
                     var personalizedFilter = string.Join(",", this.vudetaildef.MetaDataUserAttribute.Select(x => "'" + x.FilterValue + "'"));
                     QrySqlFilter = QrySqlFilter.Replace("[asPerUserSetting]", personalizedFilter);
                 }
@@ -362,7 +358,6 @@ namespace Foundations.CoreQuery
             bool isIncludeOrExclude = sqlIncludesPairs.Contains("[INCLUDE]") || sqlIncludesPairs.Contains("[EXCLUDE]") || filterValue.ToLower().Contains("__".ToLower());
             bool exclude = false;
             bool includeAll = false;
-            int numberofitems = 0;
             List<string> _balanceFilterList = new List<string>();
             string[] filList = null;
 
@@ -378,7 +373,6 @@ namespace Foundations.CoreQuery
                     string allorindividual = _balanceFilterList[1].ToUpper();
 
                     filList = _balanceFilterList[2].Split(new string[] { "__" }, StringSplitOptions.None);
-                    numberofitems = filList.Count();
 
                     if (string.Equals(inOrNot.Replace("[", "").Replace("]", ""), "EXCLUDE", StringComparison.OrdinalIgnoreCase))
                     {
@@ -599,18 +593,11 @@ namespace Foundations.CoreQuery
             sqlFilterStatement = sqlFilterStatement.Replace("[AliasName1]", aliasName);
             sqlIntersectStmt = sqlIntersectStmt.Replace("[AliasName1].[[ColumnName1]]", "CTEColName");
             sqlIntersectStmt = sqlIntersectStmt.Replace("[AliasName1].[ColumnName1]", "CTEColName");
-            string mainleveloperator = sqlFilterStatement;
-
-            mainleveloperator = string.IsNullOrEmpty(QrySqlFilterCaseStmt) ? "" : " and " + QrySqlFilterCaseStmt;
 
             var aliasKeyname = vudetaildef.MetaData.SqlFactTableJoinKey;
-            var ironjob = vudetaildef.MetaData.SqlTableName1;
-            var ironjobAlias = vudetaildef.MetaData.SqlAliasName1;
 
             var facttablename = vudetaildef.MetaData.SqlFactTableName;
-            var facttablename_pk = vudetaildef.MetaData.SqlFactTableName_PK;
             var facttablename_alias = vudetaildef.MetaData.SqlFactTableAliasName;
-            var complete_alias = ironjobAlias + "." + vudetaildef.MetaData.SqlColumnName1;
             if (!string.IsNullOrEmpty(sqlFilterStatement))
             {
                 if (includeAll)
@@ -664,8 +651,7 @@ namespace Foundations.CoreQuery
             cte2ndhavinglause = sqlIntersectStmt;
 
             // for drilldown reference
-            string returnthis = sqlFilterStatement;
-            return returnthis;
+            return sqlFilterStatement;
         }
         #endregion
 
@@ -696,8 +682,6 @@ namespace Foundations.CoreQuery
 
         private static DTO_BusinessParameter GetBusinessParamaterFilterValue(string businessParameterId)
         {
-            string businessParamterValue = "0";
-
             string queryStr = @"SELECT
                             [Id] AS [Id], [Guid] AS [Guid],
                             [Scope] AS [_Scope], 
