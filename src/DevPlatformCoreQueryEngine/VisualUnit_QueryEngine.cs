@@ -40,7 +40,7 @@ namespace Foundations.CoreQuery
                                     where mtt.TableName in (select LTRIM(RTRIM(mt_t_inr.TableName)) as TableName from MetadataTableRelation MTR_inr Left Join MetadataTable mt_r_inr on MTR_inr.fk_RelatedTableName=mt_r_inr.Id 
                                      Left join MetadataTable mt_t_inr on MTR_inr.fk_TableName=mt_t_inr.Id " + (string.IsNullOrEmpty(tablenames) ? ")" : " where  LTRIM(RTRIM(mt_r_inr.TableName)) in  (" + tablenames+ " ) group by mt_t_inr.TableName having count(*) > 1) and mtt.TableType = 'Map'");
             //MDS-12601 Fetching all table relations from database
-            List<DDTO_MetadataTableRelation_CoreQuery> lstVUDetail = new List<DDTO_MetadataTableRelation_CoreQuery>();
+            List<DDTO_MetadataTableRelation_CoreQuery> lstTableRelations = new List<DDTO_MetadataTableRelation_CoreQuery>();
             DataSet ds = Query(query);
             foreach (DataRow dr in Helper.GetDataSetRows(ds))
             {
@@ -53,9 +53,9 @@ namespace Foundations.CoreQuery
                 tableRelations.RelatedTable_Alias = Helper.ConvertToString(Helper.GetDataRowFieldValue(dr, "AliasName")).Trim();
                 tableRelations.used = false;
                 tableRelations.TableType = Helper.ConvertToString(Helper.GetDataRowFieldValue(dr, "TableType")).Trim();
-                lstVUDetail.Add(tableRelations);
+                lstTableRelations.Add(tableRelations);
             }
-            return lstVUDetail;
+            return lstTableRelations;
         }
 
         protected static List<DDTO_MetadataTableRelation_CoreQuery> GetTableRelations_MultipleJoinQuery(string tablenames)
@@ -66,7 +66,7 @@ namespace Foundations.CoreQuery
                                     left join MetadataTable mtt on LTRIM(RTRIM(mtt.Id)) = LTRIM(RTRIM(mtr.fk_TableName))
                                     where mtt.TableName in (select LTRIM(RTRIM(mt_t_inr.TableName)) as TableName from MetadataTableRelation MTR_inr Left Join MetadataTable mt_r_inr on MTR_inr.fk_RelatedTableName=mt_r_inr.Id 
                                      Left join MetadataTable mt_t_inr on MTR_inr.fk_TableName=mt_t_inr.Id " + (string.IsNullOrEmpty(tablenames) ? ")" : " where  LTRIM(RTRIM(mt_r_inr.TableName)) in  (" + tablenames + " ) group by mt_t_inr.TableName having count(*) > 1)");
-           List<DDTO_MetadataTableRelation_CoreQuery> lstVUDetail = new List<DDTO_MetadataTableRelation_CoreQuery>();
+           List<DDTO_MetadataTableRelation_CoreQuery> lstTableRelations = new List<DDTO_MetadataTableRelation_CoreQuery>();
            DataSet ds = Query(query);
             foreach (DataRow dr in Helper.GetDataSetRows(ds))
             {
@@ -77,9 +77,9 @@ namespace Foundations.CoreQuery
                 tableRelations.RelatedTable = Helper.ConvertToString(Helper.GetDataRowFieldValue(dr, "RelatedTableName")).Trim();
                 tableRelations.RelatedPK = Helper.ConvertToString(Helper.GetDataRowFieldValue(dr, "PrimaryKeyName")).Trim();
                 tableRelations.RelatedTable_Alias = Helper.ConvertToString(Helper.GetDataRowFieldValue(dr, "AliasName")).Trim();
-                lstVUDetail.Add(tableRelations);
+                lstTableRelations.Add(tableRelations);
             }
-            return lstVUDetail;
+            return lstTableRelations;
         }
         public DDTO_RunVisualUnitResult RunVU_Query(DTO_User usercontext, DDTO_VisualUnit invu, int dtMeasureId, bool isDrillThru, int drillThruSetId = -1, string searchText = "", bool disableSort = false, List<SearchColumnValues> InputSearchList = default(List<SearchColumnValues>), bool skipFetchRowCount = false, string sortColumns = "", bool IsElasticMeasure = false, bool isEnabledTimeZone = false, int sqlquerytimeout = 60, string callerType="")
         {
@@ -95,12 +95,12 @@ namespace Foundations.CoreQuery
         {
             string match = Regex.Match(m.Value, @"\d+").Value;
             int metadataid = ConvertToInt32(match);
-            foreach (DDTO_VisualUnitDetail_CoreQuery coreQueryBenVUdetail in lstOrganizeBy)
+            foreach (DDTO_VisualUnitDetail_CoreQuery coreQueryVUdetail in lstOrganizeBy)
             {
-                if (coreQueryBenVUdetail.vudetaildef.MetaData.FieldKey == metadataid &&
-                    coreQueryBenVUdetail.vudetaildef.AxisType == "M")
+                if (coreQueryVUdetail.vudetaildef.MetaData.FieldKey == metadataid &&
+                    coreQueryVUdetail.vudetaildef.AxisType == "M")
                 {
-                    return coreQueryBenVUdetail.QryInnerCTEFieldName;
+                    return coreQueryVUdetail.QryInnerCTEFieldName;
                 }
             }
             return "0";
@@ -116,11 +116,11 @@ namespace Foundations.CoreQuery
         {
             string match = Regex.Match(m.Value, @"\d+").Value;
             int metadataid = ConvertToInt32(match);
-            foreach (DDTO_VisualUnitDetail_CoreQuery coreQueryBenVUdetail in lstOrganizeBy)
+            foreach (DDTO_VisualUnitDetail_CoreQuery coreQueryVUdetail in lstOrganizeBy)
             {
-                if (coreQueryBenVUdetail.vudetaildef.MetaData.FieldKey == metadataid && coreQueryBenVUdetail.vudetaildef.AxisType == "M")
+                if (coreQueryVUdetail.vudetaildef.MetaData.FieldKey == metadataid && coreQueryVUdetail.vudetaildef.AxisType == "M")
                 {
-                    return coreQueryBenVUdetail.QryInnerCTEFieldName;
+                    return coreQueryVUdetail.QryInnerCTEFieldName;
                 }
             }
             return "0";
@@ -171,15 +171,15 @@ namespace Foundations.CoreQuery
         {
             double result = 0d;
 
-            DDTO_VisualUnitDetail_CoreQuery coreQueryBenVUdetail = (from m in lstOrganizeBy
+            DDTO_VisualUnitDetail_CoreQuery coreQueryVUdetail = (from m in lstOrganizeBy
                                                                     where m.vudetaildef.AxisType == "M"
                                                                     && m.vudetaildef.AxisSubType == AxisSubType.SingleValueReport
                                                                     && m.vudetaildef.SingleValueReportId == singleValueReportId
                                                                     select m).FirstOrDefault();
 
-            if (coreQueryBenVUdetail != null)
+            if (coreQueryVUdetail != null)
             {
-                DataSet ds = coreQueryBenVUdetail.vudetaildef.SVUResult.VisualUnitData;
+                DataSet ds = coreQueryVUdetail.vudetaildef.SVUResult.VisualUnitData;
                 result = ConvertToDouble(ds.Tables[0].Rows[0][0].ToString());
             }
 
@@ -659,9 +659,9 @@ namespace Foundations.CoreQuery
                     if (IsNumber)
                     {
                         List<long> idValues = new List<long>();
-                        string start = @"[^\d]";
+                        string separator = @"[^\d]";
 
-                        string[] ids = Regex.Split(searchText, start);
+                        string[] ids = Regex.Split(searchText, separator);
 
                         foreach (string id in ids)
                         {
@@ -809,9 +809,9 @@ namespace Foundations.CoreQuery
                                 if (IsNumber)
                                 {
                                     List<long> idValues = new List<long>();
-                                    string start = @"[^\d]";
+                                    string separator = @"[^\d]";
 
-                                    string[] ids = Regex.Split(InputColumnValue, start);
+                                    string[] ids = Regex.Split(InputColumnValue, separator);
 
                                     foreach (string id in ids)
                                     {
@@ -830,8 +830,8 @@ namespace Foundations.CoreQuery
                                         || drillThruSetColumn.DataType == HLDataType.RTF.ToString()
                                         || drillThruSetColumn.DataType == HLDataType.AlphaNumeric.ToString())
                                 {
-                                    string start = @",";
-                                    string[] ids = Regex.Split(InputColumnValue, start);
+                                    string separator = @",";
+                                    string[] ids = Regex.Split(InputColumnValue, separator);
                                     List<string> listInput = new List<string>();
                                     string listInputCollection = string.Empty;
                                     string evalulatedStr = string.Empty;
@@ -925,11 +925,11 @@ namespace Foundations.CoreQuery
                                 }
                                 if (IsNumber)
                                 {
-                                    string end = string.Empty;
+                                    string inCondition = string.Empty;
                                     if (IsElasticMeasure)
                                     {
-                                        end = string.Format("{0} in ({1})", drillThruSetColumn.SqlColumnName1, likeCond);
-                                        listSearchableCols.Add(end);
+                                        inCondition = string.Format("{0} in ({1})", drillThruSetColumn.SqlColumnName1, likeCond);
+                                        listSearchableCols.Add(inCondition);
                                     }
                                     else if (drillThruSetColumn.DataType == HLDataType.Integer.ToString()
                                         || drillThruSetColumn.DataType == HLDataType.Enumerable.ToString())
@@ -937,15 +937,15 @@ namespace Foundations.CoreQuery
                                         if (drillThruSetColumn.SqlColumnName1.Contains("'") ||
                                         drillThruSetColumn.SqlColumnName1.Contains("["))
                                         {
-                                            end = string.Format("({0} in ({1}))",
+                                            inCondition = string.Format("({0} in ({1}))",
                                                                 drillThruSetColumn.SqlColumnName1, likeCond);
                                         }
                                         else
                                         {
-                                            end = string.Format("({0}.{1} in ({2}))",
+                                            inCondition = string.Format("({0}.{1} in ({2}))",
                                                                 drillThruSetColumn.SqlAliasName1, drillThruSetColumn.SqlColumnName1, likeCond);
                                         }
-                                        listSearchableCols.Add(end);
+                                        listSearchableCols.Add(inCondition);
                                     }
                                 }
                             }

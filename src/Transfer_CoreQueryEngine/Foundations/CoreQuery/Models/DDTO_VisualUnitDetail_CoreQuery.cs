@@ -478,9 +478,9 @@ namespace Foundations.CoreQuery
 
                 for (; _validator.Success; _validator = _validator.NextMatch())
                 {
-                    string __v = _validator.Value;
-                    __v = __v.Replace("{", "").Replace("}", "");
-                    valsToReplace.Add(__v);
+                    string valToReplace = _validator.Value;
+                    valToReplace = valToReplace.Replace("{", "").Replace("}", "");
+                    valsToReplace.Add(valToReplace);
                 }
                 if (_balanceFilterList.Count <= 0)
                 {
@@ -493,23 +493,23 @@ namespace Foundations.CoreQuery
                     }
                 }
                 int j = 0;
-                int i_1 = 1;
-                string phraseToReplace = string.Format("[val{0}]", i_1.ToString());
+                int valNumber = 1;
+                string phraseToReplace = string.Format("[val{0}]", valNumber.ToString());
                 j = sqlFilterStatement.IndexOf(phraseToReplace);
                 while (j != -1)
                 {
-                    var replacedwithvalue = _balanceFilterList[i_1 - 1];
+                    var replacedwithvalue = _balanceFilterList[valNumber - 1];
                     if (string.IsNullOrEmpty(replacedwithvalue))
                     {
-                        sqlFilterStatement = sqlFilterStatement.Replace(valsToReplace[i_1 - 1], "");
+                        sqlFilterStatement = sqlFilterStatement.Replace(valsToReplace[valNumber - 1], "");
                         if (j >= sqlFilterStatement.Length)
                         {
                             break;
                         }
                     }
                     sqlFilterStatement = sqlFilterStatement.Replace(phraseToReplace, replacedwithvalue);
-                    i_1++;
-                    phraseToReplace = string.Format("[val{0}]", i_1.ToString());
+                    valNumber++;
+                    phraseToReplace = string.Format("[val{0}]", valNumber.ToString());
                     j = sqlFilterStatement.IndexOf(phraseToReplace);
                 }
                 if (!string.IsNullOrEmpty(sqlFilterStatement) && sqlFilterStatement.ToLower().Contains("dbo.") && sqlFilterStatement.ToLower().Contains("now"))

@@ -76,17 +76,17 @@ namespace Foundations.CoreQuery
 
         public void Initialize(bool isEnabledTimeZone)
         {
-            bool ok = true;
+            bool noFactFilter = true;
             foreach (DDTO_VisualUnitDetail_CoreQuery fl in lstOrganizeBy)
             {
                 if (fl.vudetaildef.AxisType == "F")
                     if (!string.IsNullOrEmpty(fl.vudetaildef.MetaData.SqlFactTableName))
                     {
-                        ok = false;
+                        noFactFilter = false;
                         break;
                     }
             }
-            if (ok)
+            if (noFactFilter)
                 throw new Exception("Must have at least one filter with a date range as an example");
 
             foreach (DDTO_VisualUnitDetail_CoreQuery ddvu in lstOrganizeBy)
