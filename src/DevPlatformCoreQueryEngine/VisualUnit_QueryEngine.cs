@@ -903,7 +903,7 @@ namespace Foundations.CoreQuery
                                             listInput.Add(evalulatedStr);
                                         }
                                         listInputCollection = string.Join(" or ", listInput);
-                                        Op = listInputCollection.ToString().Contains('%') ? "({1})" : "'%{1}%')";
+                                        Op = listInputCollection.Contains('%') ? "({1})" : "'%{1}%')";
                                         SingleValue = string.Format(Op, drillThruSetColumn.SqlColumnName1, listInputCollection);
                                     }
                                     else
@@ -915,7 +915,7 @@ namespace Foundations.CoreQuery
                                             listInput.Add(evalulatedStr);
                                         }
                                         listInputCollection = string.Join(" or  ", listInput);
-                                        Op = listInputCollection.ToString().Contains('%') ? "({2})" : "'%{2}%')";
+                                        Op = listInputCollection.Contains('%') ? "({2})" : "'%{2}%')";
                                         SingleValue = string.Format(Op, drillThruSetColumn.SqlAliasName1, drillThruSetColumn.SqlColumnName1, listInputCollection);
                                     }
                                     if (!string.IsNullOrEmpty(SingleValue))
